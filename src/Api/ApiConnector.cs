@@ -369,7 +369,7 @@ public sealed partial class ApiConnector : IConnector
                     // which are set to false.
                     case ErrorAction.Unknown:
                         var nullOutputs = ConnectorResult.NullOutputs(op);
-                        foreach (var output in op.Outputs.Where(o => o.Type == FieldType.Bool))
+                        foreach (var output in op.Outputs.Where(o => o.Type == FieldType.Boolean))
                         {
                             nullOutputs[output.Name] = false;
                         }
@@ -481,7 +481,7 @@ public sealed partial class ApiConnector : IConnector
                 }
 
                 return null;
-            case FieldType.Bool:
+            case FieldType.Boolean:
                 if (node is JsonValue bv)
                 {
                     switch (bv.GetValueKind())

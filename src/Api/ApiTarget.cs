@@ -19,8 +19,8 @@ public sealed record ApiTarget(string BaseUrl, IReadOnlyDictionary<string, strin
 
         string baseUrl = target["baseUrl"]?.GetValue<string>();
         // The Uri check rejects relative paths such as "/v1", so requests always have a scheme and
-        // host.
-        if (string.IsNullOrWhiteSpace(baseUrl) || !Uri.TryCreate(baseUrl, UriKind.Absolute, out _))
+        // host; on Unix "/v1" parses as an absolute file URI, hence the IsFile test.
+        if (string.IsNullOrWhiteSpace(baseUrl) || !Uri.TryCreate(baseUrl, UriKind.Absolute, out var uri) || uri.IsFile)
         {
             throw new ConnectorException("API connector target requires an absolute 'baseUrl'.");
         }

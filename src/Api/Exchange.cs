@@ -6,10 +6,3 @@ public sealed record ApiExchange(
     string Body,
     string ContentType,
     string RequestUri);
-
-/// <summary>The exchange, a classified <see cref="ConnectorResult"/>, and the
-/// wall-clock time the call took.</summary>
-public sealed record ApiProbe(
-    ApiExchange Exchange,
-    ConnectorResult Result,
-    double ElapsedMs);
