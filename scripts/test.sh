@@ -1,6 +1,19 @@
 #!/usr/bin/env bash
-# The one test command: builds the solution and runs every test from a clean checkout.
+# The one test command: makes sure PostgreSQL runs, then builds the solution and runs every test
+# from a clean checkout. The DB tests read their connection string from VERDICT_TEST_POSTGRES.
 set -euo pipefail
 cd "$(dirname "$0")/.."
+
+if [ -z "${VERDICT_TEST_POSTGRES:-}" ]; then
+    if ! command -v pg_ctlcluster >/dev/null || [ -z "$(pg_lsclusters -h)" ]; then
+        apt-get update -q
+        DEBIAN_FRONTEND=noninteractive apt-get install -y -q postgresql
+    fi
+    read -r version cluster port _ < <(pg_lsclusters -h | head -n 1)
+    pg_ctlcluster "$version" "$cluster" status >/dev/null || pg_ctlcluster "$version" "$cluster" start
+    # The tests log in over TCP, which takes a password.
+    runuser -u postgres -- psql -q -p "$port" -c "ALTER ROLE postgres PASSWORD 'verdict'"
+    export VERDICT_TEST_POSTGRES="Host=127.0.0.1;Port=$port;Username=postgres;Password=verdict;Database=postgres"
+fi
 
 dotnet test Verdict.RuleEngine.Connectors.slnx
