@@ -41,13 +41,7 @@ public sealed class SandboxConnector : IConnector
         var record = await _store.GetAsync(_ref, ct).ConfigureAwait(false);
         if (record?.Definition.FindOperation(operation) is not { } op)
         {
-            return new ConnectorResult
-            {
-                Success = false,
-                Outputs = new JsonObject(),
-                Status = "error",
-                Error = $"Connector '{_ref.ConnectorId}' has no operation '{operation}'.",
-            };
+            return new ConnectorResult { Status = "error", Error = $"Connector '{_ref.ConnectorId}' has no operation '{operation}'." };
         }
 
         return ConnectorResult.Failed(op, $"Connector {_ref} has no test target; a sandbox run does not call production.", "error", 0);

@@ -43,13 +43,7 @@ public sealed class DatabaseConnector : IConnector
         ArgumentNullException.ThrowIfNull(ctx);
         if (_definition.FindOperation(operation) is not DbOperation op)
         {
-            return new ConnectorResult
-            {
-                Success = false,
-                Outputs = new JsonObject(),
-                Status = "error",
-                Error = $"Connector '{_definition.Id}' has no DB operation '{operation}'.",
-            };
+            return new ConnectorResult { Status = "error", Error = $"Connector '{_definition.Id}' has no DB operation '{operation}'." };
         }
 
         var timeoutMs = op.TimeoutMs is > 0 ? op.TimeoutMs.Value : DefaultTimeoutMs;
