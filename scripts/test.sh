@@ -9,8 +9,17 @@ if [ -z "${VERDICT_TEST_POSTGRES:-}" ]; then
         apt-get update -q
         DEBIAN_FRONTEND=noninteractive apt-get install -y -q postgresql
     fi
-    read -r version cluster port _ < <(pg_lsclusters -h | head -n 1)
-    pg_ctlcluster "$version" "$cluster" status >/dev/null || pg_ctlcluster "$version" "$cluster" start
+    read -r version cluster port _ _ data _ < <(pg_lsclusters -h | head -n 1)
+    if ! pg_isready -q -p "$port"; then
+        # A server killed with the machine leaves its lock files behind; once their pid belongs to
+        # another process, pg_ctl takes the server for running and the server refuses to start.
+        for lock in "$data/postmaster.pid" "/var/run/postgresql/.s.PGSQL.$port.lock"; do
+            if [ -f "$lock" ] && [[ "$(readlink "/proc/$(head -n 1 "$lock")/exe")" != */bin/postgres ]]; then
+                rm -f "$lock"
+            fi
+        done
+        pg_ctlcluster "$version" "$cluster" start
+    fi
     # The tests log in over TCP, which takes a password.
     runuser -u postgres -- psql -q -p "$port" -c "ALTER ROLE postgres PASSWORD 'verdict'"
     export VERDICT_TEST_POSTGRES="Host=127.0.0.1;Port=$port;Username=postgres;Password=verdict;Database=postgres"
