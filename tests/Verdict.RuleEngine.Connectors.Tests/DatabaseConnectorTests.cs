@@ -15,13 +15,14 @@ public class DatabaseConnectorTests
         new("name", FieldType.String), new("amount", FieldType.Number), new("vip", FieldType.Boolean), new("day", FieldType.Date),
     ];
 
-    private static Task<ConnectorResult> Run(string sql, params (string Name, JsonValue? Value)[] parameters)
+    private static Task<ConnectorResult> Run(string sql, (string Name, JsonValue? Value)[] parameters, int? timeoutMs = null)
     {
         var op = new DbOperation
         {
             Name = "lookup",
             CommandText = sql,
             Parameters = Parameters,
+            TimeoutMs = timeoutMs,
             Outputs = [new("label", FieldType.String), new("total", FieldType.Number), new("vip", FieldType.Boolean), new("due", FieldType.Date)],
         };
         var definition = new ConnectorDefinition { Id = "ledger", Kind = ConnectorKind.Database, Engine = "postgres", Operations = [op] };
@@ -74,18 +75,11 @@ public class DatabaseConnectorTests
     {
         var missing = await Run("SELECT @name AS label", Values()[..3]);
         var nulled = await Run("SELECT @day IS NULL AS vip", [.. Values()[..3], ("day", null)]);
-        var slow = await RunSlow();
+        var slow = await Run("SELECT pg_sleep(5) AS label", Values(), timeoutMs: 200);
 
         Assert.Equal((false, "error"), (missing.Success, missing.Status));
         Assert.Contains("'day'", missing.Error);
         Assert.Equal("true", nulled.Outputs["vip"]!.ToJsonString());
         Assert.Equal((false, "timeout"), (slow.Success, slow.Status));
-    }
-
-    private static Task<ConnectorResult> RunSlow()
-    {
-        var op = new DbOperation { Name = "slow", CommandText = "SELECT pg_sleep(5) AS label", TimeoutMs = 200 };
-        var definition = new ConnectorDefinition { Id = "ledger", Engine = "pg", Operations = [op] };
-        return new DatabaseConnector(definition, new("ledger", 1), ConnectionString).Call("slow");
     }
 }
