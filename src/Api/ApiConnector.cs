@@ -100,7 +100,7 @@ public sealed partial class ApiConnector : IConnector
         }
 
         var started = System.Diagnostics.Stopwatch.GetTimestamp();
-        var pipeline = _pipelines.Get(_ref, op);
+        var pipeline = _pipelines.Get(_ref, op, Target);
         // Counted inside the pipeline callback, so each retry adds one; the catch blocks report at
         // least 1 even if the callback never ran.
         var attempts = 0;
@@ -271,9 +271,15 @@ public sealed partial class ApiConnector : IConnector
     [GeneratedRegex(@"\{([A-Za-z_][A-Za-z0-9_]*)\}", RegexOptions.CultureInvariant)]
     private static partial Regex PlaceholderRegex();
 
-    /// <summary>Replaces <c>{name}</c> path placeholders with percent-escaped parameter values.</summary>
+    /// <summary>
+    /// Replaces <c>{name}</c> path placeholders with percent-escaped parameter values. A value of
+    /// "." or ".." is refused: escaping leaves dots as they are, and URI resolution would drop
+    /// segments and send the request to another endpoint.
+    /// </summary>
     public static string ExpandPath(string template, IReadOnlyDictionary<string, JsonValue?> parameters) =>
-        Expand(template, parameters, value => Uri.EscapeDataString(PlainValue(value)));
+        Expand(template, parameters, value => Uri.EscapeDataString(PlainValue(value)) is var escaped and not ("." or "..")
+            ? escaped
+            : throw new ConnectorException("A path parameter cannot be '.' or '..'."));
 
     /// <summary>Replaces <c>{name}</c> placeholders inside a JSON body template with JSON-encoded values.</summary>
     public static string ExpandBody(string template, IReadOnlyDictionary<string, JsonValue?> parameters) =>

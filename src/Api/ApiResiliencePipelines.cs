@@ -9,7 +9,7 @@ namespace Verdict.RuleEngine.Connectors.Api;
 /// <summary>
 /// The Polly strategy registry for API connector calls: retry with exponential backoff,
 /// a circuit breaker when the operation declares one, and a per-attempt timeout.
-/// Strategies are cached per connector ref + operation so breaker state survives
+/// Strategies are cached per connector ref + operation + target so breaker state survives
 /// across calls.
 /// </summary>
 public sealed class ApiResiliencePipelines
@@ -18,8 +18,9 @@ public sealed class ApiResiliencePipelines
     public const int DefaultTimeoutMs = 5000;
 
     /// <summary>
-    /// Keyed by "ref/operation", so each operation keeps its own breaker state across calls and
-    /// across connector instances that share this registry.
+    /// Keyed by "ref/operation base URL", so each operation keeps its own breaker state across calls
+    /// and across connector instances that share this registry, and a failing test target does not
+    /// open the breaker of production.
     /// </summary>
     private readonly ConcurrentDictionary<string, ResiliencePipeline<ApiExchange>> _pipelines =
         new(StringComparer.Ordinal);
@@ -35,12 +36,13 @@ public sealed class ApiResiliencePipelines
         exchange is not null && (exchange.StatusCode >= 500 || exchange.StatusCode is 408 or 429);
 
     /// <summary>Gets (or builds) the pipeline for a connector operation.</summary>
-    public ResiliencePipeline<ApiExchange> Get(ConnectorRef @ref, ApiOperation op)
+    public ResiliencePipeline<ApiExchange> Get(ConnectorRef @ref, ApiOperation op, ApiTarget target)
     {
         ArgumentNullException.ThrowIfNull(op);
+        ArgumentNullException.ThrowIfNull(target);
         // The pipeline is built once per key; later changes to the operation's policy are ignored
         // until Reset.
-        return _pipelines.GetOrAdd($"{@ref}/{op.Name}", _ => Build(op));
+        return _pipelines.GetOrAdd($"{@ref}/{op.Name} {target.BaseUrl}", _ => Build(op));
     }
 
     /// <summary>Drops every cached pipeline.</summary>

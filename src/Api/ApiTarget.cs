@@ -18,9 +18,9 @@ public sealed record ApiTarget(string BaseUrl, IReadOnlyDictionary<string, strin
         }
 
         string baseUrl = target["baseUrl"]?.GetValue<string>();
-        // The Uri check rejects relative paths such as "/v1", so requests always have a scheme and
-        // host; on Unix "/v1" parses as an absolute file URI, hence the IsFile test.
-        if (string.IsNullOrWhiteSpace(baseUrl) || !Uri.TryCreate(baseUrl, UriKind.Absolute, out var uri) || uri.IsFile)
+        // The Uri check rejects relative paths such as "/v1", so requests always have an HTTP scheme
+        // and host; on Unix "/v1" parses as an absolute file URI, hence the scheme test.
+        if (string.IsNullOrWhiteSpace(baseUrl) || !Uri.TryCreate(baseUrl, UriKind.Absolute, out var uri) || uri.Scheme is not ("http" or "https"))
         {
             throw new ConnectorException("API connector target requires an absolute 'baseUrl'.");
         }

@@ -52,8 +52,8 @@ public sealed class DatabaseConnector : IConnector
         timeout.CancelAfter(timeoutMs);
         try
         {
-            SelectOnlyValidator.EnsureValid(op.CommandText, op.Parameters.Select(p => p.Name));
             var adapter = _adapters.Get(_definition.Engine!);
+            SelectOnlyValidator.EnsureValid(op.CommandText, op.Parameters.Select(p => p.Name), adapter.Engine == PostgreSqlEngineAdapter.Token);
             await using var connection = adapter.CreateReadOnlyConnection(_connectionString);
             await connection.OpenAsync(timeout.Token).ConfigureAwait(false);
             await adapter.PrepareSessionAsync(connection, timeout.Token).ConfigureAwait(false);

@@ -26,13 +26,17 @@ public static partial class SelectOnlyValidator
     [GeneratedRegex(@"(?<!@)@([A-Za-z_][A-Za-z0-9_]*)", RegexOptions.CultureInvariant)]
     private static partial Regex ParameterRegex();
 
+    [GeneratedRegex(@"\G\$(?:[A-Za-z_][A-Za-z0-9_]*)?\$", RegexOptions.CultureInvariant)]
+    private static partial Regex DollarTagRegex();
+
     /// <summary>
     /// Validates that <paramref name="commandText"/> is a single read-only SELECT using only
     /// <paramref name="declaredParameters"/>.
     /// </summary>
     /// <param name="commandText">The embedded SQL.</param>
     /// <param name="declaredParameters">The parameter names the operation declares (no <c>@</c>).</param>
-    public static SqlValidationResult Validate(string commandText, IEnumerable<string> declaredParameters)
+    /// <param name="postgreSql">True on PostgreSQL, whose escape strings and dollar quotes are literals too.</param>
+    public static SqlValidationResult Validate(string commandText, IEnumerable<string> declaredParameters, bool postgreSql = false)
     {
         ArgumentNullException.ThrowIfNull(declaredParameters);
 
@@ -47,7 +51,7 @@ public static partial class SelectOnlyValidator
 
         // Scanning runs on the stripped text, so keywords, ';' or '@' inside literals, quoted
         // names or comments are ignored.
-        string stripped = StripLiteralsAndComments(commandText);
+        string stripped = StripLiteralsAndComments(commandText, postgreSql);
 
         if (stripped.Contains(';', StringComparison.Ordinal))
         {
@@ -115,9 +119,10 @@ public static partial class SelectOnlyValidator
     /// <summary>Throws a <see cref="ConnectorException"/> when the statement is not a valid read-only SELECT.</summary>
     /// <param name="commandText">The embedded SQL.</param>
     /// <param name="declaredParameters">The parameter names the operation declares.</param>
-    public static void EnsureValid(string commandText, IEnumerable<string> declaredParameters)
+    /// <param name="postgreSql">True on PostgreSQL, whose escape strings and dollar quotes are literals too.</param>
+    public static void EnsureValid(string commandText, IEnumerable<string> declaredParameters, bool postgreSql = false)
     {
-        SqlValidationResult result = Validate(commandText, declaredParameters);
+        SqlValidationResult result = Validate(commandText, declaredParameters, postgreSql);
         if (!result.IsValid)
         {
             throw new ConnectorException("Rejected DB connector statement: " + string.Join(" ", result.Errors));
@@ -127,9 +132,10 @@ public static partial class SelectOnlyValidator
     /// <summary>
     /// Removes string literals (<c>'…'</c>), quoted identifiers (<c>[…]</c>, <c>"…"</c>) and comments
     /// (<c>--</c>, <c>/*…*/</c>) so keyword/parameter scanning ignores them and embedded <c>;</c> inside a
-    /// literal is not mistaken for a statement separator.
+    /// literal is not mistaken for a statement separator. With <paramref name="postgreSql"/>, PostgreSQL's
+    /// escape strings (<c>E'…'</c>) and dollar quotes (<c>$$…$$</c>, <c>$tag$…$tag$</c>) are literals too.
     /// </summary>
-    public static string StripLiteralsAndComments(string sql)
+    public static string StripLiteralsAndComments(string sql, bool postgreSql = false)
     {
         ArgumentNullException.ThrowIfNull(sql);
 
@@ -142,11 +148,20 @@ public static partial class SelectOnlyValidator
             if (c == '\'')
             {
                 // The literal becomes '' so a value still occupies its position. A quote doubled
-                // inside the literal is an escape and does not end it.
+                // inside the literal is an escape and does not end it; in an escape string, so is a
+                // backslash before any character.
+                bool escapeString = postgreSql && i > 0 && sql[i - 1] is 'E' or 'e'
+                    && (i == 1 || !(char.IsLetterOrDigit(sql[i - 2]) || sql[i - 2] is '_' or '$'));
                 sb.Append("''");
                 i++;
                 while (i < sql.Length)
                 {
+                    if (escapeString && sql[i] == '\\')
+                    {
+                        i += 2;
+                        continue;
+                    }
+
                     if (sql[i] == '\'')
                     {
                         if (i + 1 < sql.Length && sql[i + 1] == '\'')
@@ -191,6 +206,20 @@ public static partial class SelectOnlyValidator
                     i++;
                 }
 
+                continue;
+            }
+
+            // A dollar quote ends only at the same tag. A '$' inside a name, or before a digit as in
+            // $1, opens none.
+            Match dollar = postgreSql && c == '$' && (i == 0 || !(char.IsLetterOrDigit(sql[i - 1]) || sql[i - 1] is '_' or '$'))
+                ? DollarTagRegex().Match(sql, i)
+                : Match.Empty;
+            if (dollar.Success)
+            {
+                int end = sql.IndexOf(dollar.Value, i + dollar.Length, StringComparison.Ordinal);
+                // Like an unterminated block comment, an unterminated dollar quote swallows the rest.
+                i = end < 0 ? sql.Length : end + dollar.Length;
+                sb.Append("''");
                 continue;
             }
 

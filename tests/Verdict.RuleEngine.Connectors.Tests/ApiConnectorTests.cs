@@ -47,6 +47,12 @@ public class ApiConnectorTests
         Assert.Equal(
             """{"name":"Ann","score":712.5,"ok":true,"seen":"2026-01-02","tags":[1,2],"meta":{"tier":"gold"}}""",
             result.Outputs.ToJsonString());
+
+        var climbed = await Api.Create(op, handler).Call(
+            "score", ("id", JsonValue.Create("..")), ("amount", JsonValue.Create(1)), ("note", JsonValue.Create("")));
+
+        Assert.Equal((false, "error"), (climbed.Success, climbed.Status));
+        Assert.Single(handler.Sent);
     }
 
     [Theory]
@@ -143,8 +149,12 @@ public class ApiConnectorTests
     [Fact]
     public async Task Breaker_opens_after_the_declared_failures()
     {
-        var handler = new FakeHandler(HttpStatusCode.InternalServerError, "{}");
-        var connector = Api.Create(Api.Op(breaker: new CircuitBreakerPolicy(2, 30, 30)), handler);
+        // The test target fails while production answers: the sandbox's breaker must not stop production.
+        var handler = new FakeHandler((request, _) => Task.FromResult(FakeHandler.Json(
+            request.RequestUri!.Host == "sandbox.test" ? HttpStatusCode.InternalServerError : HttpStatusCode.OK, Ok)));
+        var record = Api.Record(Api.Op(breaker: new CircuitBreakerPolicy(2, 30, 30)), new JsonObject { ["baseUrl"] = "https://sandbox.test/" });
+        var factory = Api.Factory(handler, record);
+        var connector = factory.Create(record, ExecutionMode.Sandbox);
 
         var statuses = new List<string>();
         for (var i = 0; i < 3; i++)
@@ -153,7 +163,8 @@ public class ApiConnectorTests
         }
 
         Assert.Equal(["http-error", "http-error", "circuit-open"], statuses);
-        Assert.Equal(2, handler.Sent.Count);
+        Assert.Equal("ok", (await factory.Create(record, ExecutionMode.Production).Call("check")).Status);
+        Assert.Equal(3, handler.Sent.Count);
     }
 
     [Fact]

@@ -63,11 +63,14 @@ public class DatabaseConnectorTests
 
         var refused = await Run("DELETE FROM pg_class", Values());
         var hidden = await Run("SELECT nextval('verdict_test_seq') AS total", Values());
+        var escaped = await Run("SELECT E'\\'' AS label; SELECT 2", Values());
+        var dollar = await Run("SELECT $$'$$ AS label; SELECT 2 --'", Values());
 
         Assert.Equal((false, "error"), (refused.Success, refused.Status));
         Assert.Contains("DELETE", refused.Error);
         Assert.Equal((false, "error"), (hidden.Success, hidden.Status));
         Assert.Contains("read-only", hidden.Error);
+        Assert.All(new[] { escaped, dollar }, r => Assert.Contains("separators", r.Error));
     }
 
     [Fact]
