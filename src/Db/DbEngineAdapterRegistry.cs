@@ -25,7 +25,7 @@ public sealed class DbEngineAdapterRegistry
         string key = engine?.Trim().ToLowerInvariant() switch
         {
             "postgres" or "pg" or "npgsql" => PostgreSqlEngineAdapter.Token,
-            "mssql" or "sql" => "sqlserver",
+            "mssql" or "sql" => SqlServerEngineAdapter.Token,
             var other => other ?? string.Empty
         };
 
