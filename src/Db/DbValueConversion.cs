@@ -15,8 +15,9 @@ namespace Verdict.RuleEngine.Connectors.Db;
 public static class DbValueConversion
 {
     /// <summary>
-    /// Converts a rule value to a parameter value for column type <paramref name="type"/>. A JSON null and a C# null
-    /// both become DBNull, so the provider sends SQL NULL rather than omitting the parameter.
+    /// Converts a rule value to a parameter value for column type <paramref name="type"/>. A JSON
+    /// null and a C# null both become DBNull, so the provider sends SQL NULL rather than omitting
+    /// the parameter.
     /// </summary>
     public static object ToDb(JsonValue value, FieldType type)
     {
